@@ -1,0 +1,6 @@
+namespace Bfres.Structs
+{
+    public class FTEX : Toolbox.Library.STGenericTexture
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Toolbox.Library.Animations
+{
+    public enum InterpolationType
+    {
+        Linear,
+        Constant,
+        Hermite,
+        Step,
+    }
+}
