@@ -211,9 +211,11 @@ namespace Toolbox.Library.FBX
             };
         }
 
+        private static Node GetParent(Node node) => scene.Nodes.Find(x => x.Name == node.ParentName && x != node);
+
         private static Matrix4 GetWorldMatrix(Node node)
         {
-            var parent = scene.Nodes.Find(x => x.Name == node.ParentName && x != node);
+            var parent = GetParent(node);
             return parent == null ? node.Local : node.Local * GetWorldMatrix(parent);
         }
 
@@ -289,7 +291,7 @@ namespace Toolbox.Library.FBX
             foreach (var node in scene.Nodes)
             {
                 long nodeId = ids[node];
-                var parent = scene.Nodes.Find(x => x.Name == node.ParentName && x != node);
+                var parent = GetParent(node);
                 Connect(nodeId, parent == null ? 0 : ids[parent]);
 
                 double[] local = Decompose(node.Local);
