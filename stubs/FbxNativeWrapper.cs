@@ -479,18 +479,15 @@ namespace Toolbox.Library.FBX
                 double[] local = Decompose(node.Local);
                 for (int group = 0; group < 3; group++)
                 {
-                    if (!Enumerable.Range(group * 3, 3).Any(x => take.Curves.ContainsKey((bone, x))))
+                    var axisKeys = Enumerable.Range(group * 3, 3).Select(x => take.Curves.GetValueOrDefault((bone, x))).ToArray();
+                    if (axisKeys.All(x => x == null))
                         continue;
 
                     long curveNodeId = newId(null);
-                    var curves = new List<string>();
                     w.Open($"AnimationCurveNode: {curveNodeId}, \"AnimCurveNode::{CurveNodeNames[group]}\", \"\"");
                     w.Open("Properties70: ");
                     for (int axis = 0; axis < 3; axis++)
-                    {
-                        take.Curves.TryGetValue((bone, group * 3 + axis), out var keys);
-                        w.P("d|" + Axes[axis], "Number", "", "A", keys == null ? local[group * 3 + axis] : keys[0][1]);
-                    }
+                        w.P("d|" + Axes[axis], "Number", "", "A", axisKeys[axis] == null ? local[group * 3 + axis] : axisKeys[axis][0][1]);
                     w.Close();
                     w.Close();
                     connect(curveNodeId, layerId, null);
@@ -498,7 +495,8 @@ namespace Toolbox.Library.FBX
 
                     for (int axis = 0; axis < 3; axis++)
                     {
-                        if (!take.Curves.TryGetValue((bone, group * 3 + axis), out var keys))
+                        var keys = axisKeys[axis];
+                        if (keys == null)
                             continue;
 
                         long curveId = newId(null);
