@@ -66,6 +66,10 @@ namespace Bfres.Structs
 
             try
             {
+                // A pose left by a previewed animation is cleared first, so bone nodes, cluster
+                // links and the bind pose record the rest transforms.
+                exportSkeleton.reset(true);
+
                 if (model != null)
                 {
                     // The model is brought up to date from its Wii U or Switch data before meshes

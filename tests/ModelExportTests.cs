@@ -72,7 +72,12 @@ namespace Bfres.Tests
             var other = new STSkeleton();
             other.bones.Add(new STBone() { Text = "Other" });
 
-            Assert.True(FSKAFbxExporter.Export(fileName, AnimationExportTests.Bend("Bend"), other, model, new Toolbox.Library.DAE.ExportSettings()));
+            var bend = AnimationExportTests.Bend("Bend");
+            // A preview left Arm turned a quarter; the nodes, clusters and bind pose still take the rest pose.
+            bend.SetFrame(30);
+            bend.NextFrame(model.Skeleton, false, false);
+
+            Assert.True(FSKAFbxExporter.Export(fileName, bend, other, model, new Toolbox.Library.DAE.ExportSettings()));
 
             var fbx = new FbxFile(fileName);
             Assert.DoesNotContain(fbx.Objects("Model"), x => x.Value.Contains("Other"));
@@ -95,7 +100,8 @@ namespace Bfres.Tests
             var cluster = Assert.Single(fbx.Connected(skin, "Deformer"));
             Assert.Equal(fbx.Object("Model", "Arm").Id, fbx.Connected(cluster, "Model").Single().Id);
             Assert.Equal(new double[] { 0, 1, 2, 3 }, cluster["Indexes"].Array);
-            Assert.Equal(new double[] { 1, 2, 0, 1 }, cluster["TransformLink"].Array.Skip(12).Select(x => Math.Round(x, 5)));
+            Assert.Equal(new double[] { 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 1, 2, 0, 1 }, cluster["TransformLink"].Array.Select(x => Math.Round(x, 5)));
+            Assert.Equal(new double[] { 0, 0, 0 }, fbx.Object("Model", "Arm").Property("Lcl Rotation"));
             Assert.Equal(90, fbx.Keys("Bend", "Arm", "R", "d|Z")[30], 3);
 
             var buffer = wiiU
