@@ -209,12 +209,12 @@ namespace Bfres.Structs
                 foreach (var bone in skeleton.bones)
                 {
                     var bindMatrix = Matrix4.Identity;
-                    var reachMatrix = skeleton.GetBoneTransform(bone);
+                    var linkMatrix = skeleton.GetBoneTransform(bone);
                     Toolbox.Library.FBX.FbxNativeWrapper.Exp_SetClusterMatrices(
                         mesh.Text,
                         bone.Text,
                         MatrixToDoubleArray(bindMatrix),
-                        MatrixToDoubleArray(reachMatrix));
+                        MatrixToDoubleArray(linkMatrix));
                 }
 
                 int[] boneIndices = indexTable?.ToArray();
@@ -1103,7 +1103,7 @@ namespace Bfres.Structs
 
         private static float UnwrapAngle(float previous, float current)
         {
-            const float TaoAngle = 2f * (float)System.Math.PI;
+            const float TauAngle = 2f * (float)System.Math.PI;
             const double PiAngle = System.Math.PI;
 
             // Shifts current by whole turns until it lies within pi of previous, so the baked
@@ -1112,13 +1112,13 @@ namespace Bfres.Structs
             float delta = current - previous;
             while (delta > PiAngle)
             {
-                current -= TaoAngle;
+                current -= TauAngle;
                 delta = current - previous;
             }
 
             while (delta < -PiAngle)
             {
-                current += TaoAngle;
+                current += TauAngle;
                 delta = current - previous;
             }
 
