@@ -115,7 +115,7 @@ namespace Bfres.Structs
                         DefaultFrameRate,
                         0,
                         endFrame,
-                        animation.CanLoop != false ? 1 : 0))
+                        animation.CanLoop ? 1 : 0))
                     {
                         throw new System.Exception("Failed to initialize FBX animation take.");
                     }
@@ -484,13 +484,13 @@ namespace Bfres.Structs
                 foreach (var container in FirstPlugin.PluginRuntime.bntxContainers)
                 {
                     if (container.Textures.ContainsKey(textureName))
-                        textures.Add((STGenericTexture)container.Textures[textureName]);
+                        textures.Add(container.Textures[textureName]);
                 }
 
                 foreach (var group in FirstPlugin.PluginRuntime.ftexContainers)
                 {
                     if (group.ResourceNodes.ContainsKey(textureName))
-                        textures.Add((FTEX)group.ResourceNodes[textureName]);
+                        textures.Add(group.ResourceNodes[textureName]);
                 }
 
                 if (FirstPlugin.PluginRuntime.TextureCache.ContainsKey(textureName))
